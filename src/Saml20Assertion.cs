@@ -61,6 +61,9 @@ namespace MinoTia.Security.Saml20 {
         /// </summary>
         public void MakeReadOnly() {
             if (!this.isReadOnly) {
+                foreach (Saml20Statement statement in this.statements) {
+                    statement.MakeReadOnly();
+                }
                 this.statements.MakeReadOnly();
                 if (this.advice != null) {
                     this.advice.MakeReadOnly();

@@ -59,6 +59,10 @@ namespace MinoTia.Security.Saml20
         {
             if (!isReadOnly)
             {
+                foreach (Saml20Attribute attribute in attributes)
+                {
+                    attribute.MakeReadOnly();
+                }
                 attributes.MakeReadOnly();
                 isReadOnly = true;
             }

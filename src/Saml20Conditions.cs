@@ -78,12 +78,16 @@ namespace MinoTia.Security.Saml20
 		}
 
 		/// <summary>
-		/// Freezes only the condition list; the two time setters also check the flag.
+		/// Freezes each condition and the condition list; the two time setters also check the flag.
 		/// </summary>
 		public void MakeReadOnly()
 		{
 			if (!isReadOnly)
 			{
+				foreach (Saml20Condition condition in conditions)
+				{
+					condition.MakeReadOnly();
+				}
 				conditions.MakeReadOnly();
 
 				isReadOnly = true;
