@@ -151,7 +151,7 @@ namespace MinoTia.Security.Saml20 {
         public string AssertionID {
             get { return this.assertionID; }
             set {
-                if (string.IsNullOrEmpty(this.assertionID)) {
+                if (string.IsNullOrEmpty(value)) {
                     throw new ArgumentException("assertionID");
                 }
                 this.assertionID = value;
@@ -231,6 +231,9 @@ namespace MinoTia.Security.Saml20 {
             List<SecurityKey> securityKeys = new List<SecurityKey>();
             if (this.Subject != null) {
                 foreach (Saml20SubjectConfirmation scf in this.Subject.SubjectConfirmations) {
+                    if (scf.SubjectConfirmationData == null) {
+                        continue;
+                    }
                     foreach (SecurityKey sk in scf.SubjectConfirmationData.SecurityKeys) {
                         securityKeys.Add(sk);
                     }

@@ -36,6 +36,14 @@ namespace MinoTia.Security.Saml20
         }
 
         /// <summary>
+        /// Creates the audience restriction from the saml:AudienceRestriction element at the reader.
+        /// </summary>
+        public Saml20AudienceRestriction(XmlReader reader, Saml20Serializer serializer, SecurityTokenSerializer keyInfoSerializer, SecurityTokenResolver outOfBandTokenResolver)
+        {
+            ReadXml(reader, serializer, keyInfoSerializer, outOfBandTokenResolver);
+        }
+
+        /// <summary>
         /// A list of the audiences for the audience restriction condition.
         /// </summary>
         public IList<Uri> Audiences

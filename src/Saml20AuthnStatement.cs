@@ -283,11 +283,10 @@ namespace MinoTia.Security.Saml20
         /// </summary>
         void CheckObjectValidity()
         {
-            // Stricter than the constructor and ReadXml: a statement holding only a class
-            // reference reads in but fails to serialize.
-            if (authnContextDeclRef == null)
+            // Same rule as the constructor and ReadXml: at least one of the two references.
+            if (authnContextClassRef == null && authnContextDeclRef == null)
             {
-                throw new InvalidOperationException("saml:AuthnStatement should have an authnContextDeclRef specified.");
+                throw new InvalidOperationException("saml:AuthnStatement should have an authnContextClassRef or an authnContextDeclRef specified.");
             }
         }
 
@@ -305,7 +304,7 @@ namespace MinoTia.Security.Saml20
 
         public override IAuthorizationPolicy CreatePolicy(ClaimSet issuer, Saml20Assertion assertion, Saml20SecurityTokenAuthenticator tokenAuthenticator)
         {
-            throw new Exception("The method or operation is not implemented.");
+            return CreateSubjectPolicy(issuer, assertion, tokenAuthenticator);
         }
 
         /// <summary>
@@ -322,12 +321,10 @@ namespace MinoTia.Security.Saml20
                 throw new ArgumentNullException("reader");
             }
 
-            // Reads and writes the attribute name "AuthnInstance", not the schema's
-            // "AuthnInstant", so only XML using this spelling reads back.
-            string authInstant = reader.GetAttribute("AuthnInstance");
+            string authInstant = reader.GetAttribute("AuthnInstant");
             if (string.IsNullOrEmpty(authInstant))
             {
-                throw new SecurityTokenException("<saml:AuthnStatement> is missing the required AuthnInstance attribute.");
+                throw new SecurityTokenException("<saml:AuthnStatement> is missing the required AuthnInstant attribute.");
             }
 
             // Convert.ToDateTime parses with the current culture; ToUniversalTime treats an
@@ -422,7 +419,7 @@ namespace MinoTia.Security.Saml20
 
             // The "Z" is a literal, so the value must already be UTC; a local time would be
             // written as UTC without conversion.
-            writer.WriteAttributeString("AuthnInstance", this.authInstance.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("AuthnInstant", this.authInstance.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
             if (sessionIndex != null)
             {
                 writer.WriteAttributeString("SessionIndex", this.sessionIndex);

@@ -120,11 +120,11 @@ namespace MinoTia.Security.Saml20
 		}
 
 		/// <summary>
-		/// Policy creation for this statement always throws; callers must not rely on it.
+		/// The policy holds the subject key claim sets and the subject's primary identity.
 		/// </summary>
 		public override IAuthorizationPolicy CreatePolicy(ClaimSet issuer, Saml20Assertion assertion, Saml20SecurityTokenAuthenticator tokenAuthenticator)
 		{
-			throw new Exception("The method or operation is not implemented.");
+			return CreateSubjectPolicy(issuer, assertion, tokenAuthenticator);
 		}
 
 		/// <summary>
@@ -288,7 +288,7 @@ namespace MinoTia.Security.Saml20
 				{
 					for (int assertionIndex = 0; assertionIndex < assertionList.Count; assertionIndex++)
 					{
-						assertionList[assertionIndex].WriteXml(writer, tokenSerializer);
+						assertionList[assertionIndex].WriteTo(writer, tokenSerializer);
 					}
 				}
 				else if (encryptedAssertionList.Count > 0)

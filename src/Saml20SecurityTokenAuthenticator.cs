@@ -218,7 +218,7 @@ namespace MinoTia.Security.Saml20
                     AuthorizationContext ctx = AuthorizationContext.CreateDefaultAuthorizationContext(policies);
                     if (ctx.Properties.ContainsKey("Identities"))
                     {
-                        return (IIdentity)ctx.Properties["Identities"];
+                        return ((IList<IIdentity>)ctx.Properties["Identities"])[0];
                     }
                 }
             }

@@ -93,12 +93,26 @@ namespace MinoTia.Security.Saml20
         // Saml20 Conditions related loaders
         public Saml20Condition LoadCondition(XmlReader reader, SecurityTokenSerializer keyInfoSerializer, SecurityTokenResolver outOfBandTokenResolver)
         {
-            // OneTimeUse is the only condition this serializer builds. Any other condition element
-            // throws, so supporting one means overriding or extending this loader.
+            // OneTimeUse, AudienceRestriction and ProxyRestriction are the conditions this
+            // serializer builds. Any other condition element throws, so supporting one means
+            // overriding or extending this loader.
             if (reader.IsStartElement(Schema.Saml20Constants.Elements.OneTimeUse, Schema.Saml20Constants.
                 Namespaces.Saml20Assertion))
             {
                 return new Saml20OneTimeUse(reader, this, keyInfoSerializer, outOfBandTokenResolver);
+            }
+
+            if (reader.IsStartElement("AudienceRestriction", Schema.Saml20Constants.Namespaces.Saml20Assertion))
+            {
+                return new Saml20AudienceRestriction(reader, this, keyInfoSerializer, outOfBandTokenResolver);
+            }
+
+            if (reader.IsStartElement("ProxyRestriction", Schema.Saml20Constants.Namespaces.Saml20Assertion))
+            {
+                Saml20ProxyRestriction proxyRestriction = new Saml20ProxyRestriction();
+                proxyRestriction.ReadXml(reader, this, keyInfoSerializer, outOfBandTokenResolver);
+
+                return proxyRestriction;
             }
 
             throw new ArgumentException(string.Format("The condition {0} is not understood. Custom conditions" +

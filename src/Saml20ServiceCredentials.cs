@@ -26,6 +26,7 @@ namespace MinoTia.Security.Saml20
         private Saml20ServiceCredentials(Saml20ServiceCredentials other)
             : base(other)
         {
+            this.samlSerializer = other.samlSerializer;
         }
 
         /// <summary>
@@ -46,9 +47,7 @@ namespace MinoTia.Security.Saml20
         /// <returns>A new instance of this object</returns>
         protected override ServiceCredentials CloneCore()
         {
-            // Only the base state is copied through base(other). The samlSerializer field is not
-            // copied, so a clone starts without a custom serializer and creates a default one when
-            // first read.
+            // The copy constructor copies the base state and the samlSerializer field.
             return new Saml20ServiceCredentials(this);
         }
 

@@ -1,4 +1,6 @@
 using System.Xml;
+using System.Collections.Generic;
+using System.Security.Principal;
 using System.IdentityModel.Selectors;
 using System.IdentityModel.Claims;
 using System.IdentityModel.Policy;
@@ -39,5 +41,22 @@ namespace MinoTia.Security.Saml20
         /// <param name="tokenAuthenticator"></param>
         /// <returns>user principal containing the claims for the subject of the SAML token.</returns>
         public abstract IAuthorizationPolicy CreatePolicy(ClaimSet issuer, Saml20Assertion assertion, Saml20SecurityTokenAuthenticator tokenAuthenticator);
+
+        /// <summary>
+        /// Creates the policy of a statement that carries no claims of its own: the subject key
+        /// claim sets and the subject's primary identity.
+        /// </summary>
+        protected static IAuthorizationPolicy CreateSubjectPolicy(ClaimSet issuer, Saml20Assertion assertion, Saml20SecurityTokenAuthenticator tokenAuthenticator)
+        {
+            List<ClaimSet> claimSets = new List<ClaimSet>();
+            IIdentity primaryIdentity = null;
+            if (assertion.Subject != null)
+            {
+                // The primary identity is found while the key claim sets are extracted.
+                claimSets.AddRange(assertion.Subject.ExtractSubjectKeyClaimSet(assertion, tokenAuthenticator));
+                primaryIdentity = assertion.Subject.PrimaryIdentity;
+            }
+            return new UnconditionalPolicy(primaryIdentity, issuer, claimSets);
+        }
     }
 }

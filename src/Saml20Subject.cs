@@ -165,14 +165,14 @@ namespace MinoTia.Security.Saml20
             if (serializer == null)
                 throw new ArgumentNullException("serializer");
 
-            // ReadStartElement has already consumed <Subject>, so IsEmptyElement now describes the
-            // next node, not the Subject element.
+            // Taken before ReadStartElement consumes <Subject>; an empty Subject has no end tag.
+            reader.MoveToContent();
+            bool isEmptyElement = reader.IsEmptyElement;
             reader.ReadStartElement(Schema.Saml20Constants.Elements.Subject, Schema.Saml20Constants.Namespaces.Saml20Assertion);
 
-            if (reader.IsEmptyElement)
+            if (isEmptyElement)
             {
-                reader.MoveToContent();
-                reader.Read();
+                return;
             }
 
             // Only consecutive SubjectConfirmation children are read. Any other child, such as a

@@ -155,8 +155,14 @@ namespace MinoTia.Security.Saml20
 
             method = new Uri(temp);
 
-            // Moves past the start tag. If SubjectConfirmation is written as an empty element, the
-            // following ReadEndElement will not match it.
+            // An empty SubjectConfirmation has no data and no end tag, so stepping past it is all.
+            if (reader.IsEmptyElement)
+            {
+                reader.Read();
+                return;
+            }
+
+            // Moves past the start tag.
             reader.Read();
 
             if (reader.IsStartElement(Schema.Saml20Constants.Elements.SubjectConfirmationData, Schema.Saml20Constants.Namespaces.Saml20Assertion))

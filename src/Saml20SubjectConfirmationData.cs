@@ -147,8 +147,6 @@ namespace MinoTia.Security.Saml20
                     notBefore = Convert.ToDateTime(temp).ToUniversalTime();
                 }
 
-                // InResponseTo is never read here, so a round trip drops it even though WriteXml
-                // emits it when set.
                 temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.NotOnOrAfter);
                 if (!string.IsNullOrEmpty(temp))
                 {
@@ -159,6 +157,12 @@ namespace MinoTia.Security.Saml20
                 if (!string.IsNullOrEmpty(temp))
                 {
                     recipient = new Uri(temp);
+                }
+
+                temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.InResponseTo);
+                if (!string.IsNullOrEmpty(temp))
+                {
+                    inResponseTo = temp;
                 }
 
                 temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.Address);
