@@ -228,9 +228,17 @@ namespace MinoTia.Security.Saml20
                 if (reader.IsStartElement("AttributeValue", "urn:oasis:names:tc:SAML:2.0:assertion"))
                 {
                     // ReadString keeps only the text content, so a value with element content is
-                    // not kept whole.
+                    // not kept whole. An empty AttributeValue has no end tag and is passed with Read.
+                    bool isEmptyValue = reader.IsEmptyElement;
                     attributeValues.Add(reader.ReadString());
-                    reader.ReadEndElement();
+                    if (isEmptyValue)
+                    {
+                        reader.Read();
+                    }
+                    else
+                    {
+                        reader.ReadEndElement();
+                    }
                 }
                 else
                 {

@@ -64,6 +64,11 @@ namespace MinoTia.Security.Saml20
                     attribute.MakeReadOnly();
                 }
                 attributes.MakeReadOnly();
+                foreach (Saml20EncryptedAttribute encryptedAttribute in encryptedAttributes)
+                {
+                    encryptedAttribute.Attribute.MakeReadOnly();
+                }
+                encryptedAttributes.MakeReadOnly();
                 isReadOnly = true;
             }
         }
@@ -137,10 +142,15 @@ namespace MinoTia.Security.Saml20
         /// </summary>
         void CheckObjectValidity()
         {
-            // Mirrors the rule ReadXml enforces, so an empty statement is never serialized.
+            // Mirrors the rules ReadXml enforces, so an empty or a mixed statement is never
+            // serialized.
             if (attributes.Count == 0 && encryptedAttributes.Count == 0)
             {
                 throw new InvalidOperationException("saml:AttributeStatement should contain at least one attribute.");
+            }
+            if (attributes.Count > 0 && encryptedAttributes.Count > 0)
+            {
+                throw new InvalidOperationException("saml:AttributeStatement should not contain both attributes and encrypted attributes.");
             }
         }
 
@@ -216,8 +226,8 @@ namespace MinoTia.Security.Saml20
                 throw new ArgumentNullException("writer");
             }
             writer.WriteStartElement("AttributeStatement", "urn:oasis:names:tc:SAML:2.0:assertion");
-            // Only one kind is written; because ReadXml never lets both be filled, the else branch
-            // covers the encrypted case.
+            // Only one kind is written; because CheckObjectValidity and ReadXml never let both be
+            // filled, the else branch covers the encrypted case.
             if (attributes.Count > 0)
             {
                 for (int counter = 0; counter < attributes.Count; counter++)

@@ -58,7 +58,7 @@ namespace MinoTia.Security.Saml20
         public Saml20AuthnStatement()
         {
             this.authInstance = DateTime.UtcNow;
-            this.sessionNotOnOrAfter = DateTime.MaxValue.ToUniversalTime();
+            this.sessionNotOnOrAfter = DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc);
             this.authenticatingAuthority = new ImmutableCollection<Uri>();
         }
 
@@ -72,7 +72,7 @@ namespace MinoTia.Security.Saml20
         public Saml20AuthnStatement(XmlReader reader, Saml20Serializer serializer, SecurityTokenSerializer keyInfoSerializer, SecurityTokenResolver outOfBandTokenResolver)
         {
             this.authInstance = DateTime.UtcNow;
-            this.sessionNotOnOrAfter = DateTime.MaxValue.ToUniversalTime();
+            this.sessionNotOnOrAfter = DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc);
             this.authenticatingAuthority = new ImmutableCollection<Uri>();
             ReadXml(reader, serializer, keyInfoSerializer, outOfBandTokenResolver);
         }
@@ -87,7 +87,7 @@ namespace MinoTia.Security.Saml20
         public Saml20AuthnStatement(DateTime authInstance, Uri authnContextClassRef, Uri authnContextDeclRef, IEnumerable<Uri> authenticatingAuthority)
         {
             this.authInstance = DateTime.UtcNow;
-            this.sessionNotOnOrAfter = DateTime.MaxValue.ToUniversalTime();
+            this.sessionNotOnOrAfter = DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc);
             this.authenticatingAuthority = new ImmutableCollection<Uri>();
             // At least one context reference is required; the other may stay null.
             if (authnContextClassRef == null && authnContextDeclRef == null)
@@ -327,9 +327,9 @@ namespace MinoTia.Security.Saml20
                 throw new SecurityTokenException("<saml:AuthnStatement> is missing the required AuthnInstant attribute.");
             }
 
-            // Convert.ToDateTime parses with the current culture; ToUniversalTime treats an
+            // Convert.ToDateTime parses with the invariant culture; ToUniversalTime treats an
             // unspecified kind as local time.
-            this.authInstance = Convert.ToDateTime(authInstant).ToUniversalTime();
+            this.authInstance = Convert.ToDateTime(authInstant, CultureInfo.InvariantCulture).ToUniversalTime();
 
             // Optional - SessionIndex
             this.sessionIndex = reader.GetAttribute("SessionIndex");
@@ -338,7 +338,7 @@ namespace MinoTia.Security.Saml20
             authInstant = reader.GetAttribute("SessionNotOnOrAfter");
             if (!string.IsNullOrEmpty(authInstant))
             {
-                this.sessionNotOnOrAfter = Convert.ToDateTime(authInstant).ToUniversalTime();
+                this.sessionNotOnOrAfter = Convert.ToDateTime(authInstant, CultureInfo.InvariantCulture).ToUniversalTime();
             }
             // Steps past the AuthnStatement start tag so the optional SubjectLocality can be
             // tested.
@@ -349,8 +349,8 @@ namespace MinoTia.Security.Saml20
             {
                 this.address = reader.GetAttribute("Address");
                 this.dnsName = reader.GetAttribute("DNSName");
-                // An empty SubjectLocality has no end tag, so it is passed with Read instead of
-                // ReadEndElement.
+                // An empty SubjectLocality has no end tag, so it is passed with Read alone;
+                // otherwise its start tag is passed before ReadEndElement.
                 if (reader.IsEmptyElement)
                 {
                     reader.MoveToContent();
@@ -358,6 +358,7 @@ namespace MinoTia.Security.Saml20
                 }
                 else
                 {
+                    reader.Read();
                     reader.ReadEndElement();
                 }
             }
@@ -417,15 +418,14 @@ namespace MinoTia.Security.Saml20
 
             writer.WriteStartElement("AuthnStatement", "urn:oasis:names:tc:SAML:2.0:assertion");
 
-            // The "Z" is a literal, so the value must already be UTC; a local time would be
-            // written as UTC without conversion.
-            writer.WriteAttributeString("AuthnInstant", this.authInstance.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
+            // The "Z" is a literal, so a local time is converted to UTC first.
+            writer.WriteAttributeString("AuthnInstant", this.authInstance.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
             if (sessionIndex != null)
             {
                 writer.WriteAttributeString("SessionIndex", this.sessionIndex);
             }
             // Always written, so a default statement emits DateTime.MaxValue as the session end.
-            writer.WriteAttributeString("SessionNotOnOrAfter", this.sessionNotOnOrAfter.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("SessionNotOnOrAfter", this.sessionNotOnOrAfter.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
 
             // Optional - SubjectLocality
             if (address != null || dnsName != null)

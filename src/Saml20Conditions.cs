@@ -114,14 +114,14 @@ namespace MinoTia.Security.Saml20
 			string notBeforeAttribute = reader.GetAttribute(Saml20Constants.Attributes.NotBefore);
 			if (!string.IsNullOrEmpty(notBeforeAttribute))
 			{
-				// Convert.ToDateTime uses the current culture and yields local time for a "Z"
+				// Convert.ToDateTime uses the invariant culture and yields local time for a "Z"
 				// value, so ToUniversalTime restores UTC.
-				this.notBefore = Convert.ToDateTime(notBeforeAttribute).ToUniversalTime();
+				this.notBefore = Convert.ToDateTime(notBeforeAttribute, DateTimeFormatInfo.InvariantInfo).ToUniversalTime();
 			}
 			string notOnOrAfterAttribute = reader.GetAttribute(Saml20Constants.Attributes.NotOnOrAfter);
 			if (!string.IsNullOrEmpty(notOnOrAfterAttribute))
 			{
-				this.notOnOrAfter = Convert.ToDateTime(notOnOrAfterAttribute).ToUniversalTime();
+				this.notOnOrAfter = Convert.ToDateTime(notOnOrAfterAttribute, DateTimeFormatInfo.InvariantInfo).ToUniversalTime();
 			}
 
 			// Treat the <Conditions/> as Always True
@@ -170,12 +170,12 @@ namespace MinoTia.Security.Saml20
 			if (this.notBefore != DateTime.MinValue.ToUniversalTime())
 			{
 				// Written in UTC with millisecond precision, e.g. 2:05:09.5 PM UTC becomes
-				// "...T14:05:09.500Z".
-				writer.WriteAttributeString(Saml20Constants.Attributes.NotBefore, this.notBefore.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", DateTimeFormatInfo.InvariantInfo));
+				// "...T14:05:09.500Z"; a local time is converted first.
+				writer.WriteAttributeString(Saml20Constants.Attributes.NotBefore, this.notBefore.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", DateTimeFormatInfo.InvariantInfo));
 			}
 			if (this.notOnOrAfter != DateTime.MaxValue.ToUniversalTime())
 			{
-				writer.WriteAttributeString(Saml20Constants.Attributes.NotOnOrAfter, this.notOnOrAfter.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", DateTimeFormatInfo.InvariantInfo));
+				writer.WriteAttributeString(Saml20Constants.Attributes.NotOnOrAfter, this.notOnOrAfter.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", DateTimeFormatInfo.InvariantInfo));
 			}
 
 			for (int index = 0; index < this.conditions.Count; index++)

@@ -25,10 +25,12 @@ namespace MinoTia.Security.Saml20
 	{
 		/// <summary>
 		/// Holds the clear assertion; after ReadXml it is the decrypted one, and
-		/// encryptionParameters stays null, so WriteXml on a read instance has no parameters.
+		/// encryptionParameters stays null, so WriteXml writes a read instance's EncryptedData
+		/// back as it was read.
 		/// </summary>
 		private Saml20Assertion assertion;
 		private EncryptionParameters encryptionParameters;
+		private XmlElement encryptedData;
 
 		public Saml20EncryptedAssertion(Saml20Assertion assertion, EncryptionParameters encryptionParameters)
 		{
@@ -79,6 +81,7 @@ namespace MinoTia.Security.Saml20
 			// before EncryptedData.LoadXml parses it.
 			doc.Load(reader);
 			reader.ReadEndElement();
+			this.encryptedData = (XmlElement)doc.DocumentElement.CloneNode(true);
 
 			SecurityKeyIdentifier clause	= null; 
 			SecurityToken resolvedToken		= null;

@@ -22,6 +22,15 @@ namespace MinoTia.Security.Saml20
 	{
 		public virtual void WriteXml(XmlWriter writer, SecurityTokenSerializer tokenSerializer)
 		{
+			// A read instance has no encryption parameters; its EncryptedData is written as read.
+			if (encryptionParameters == null)
+			{
+				writer.WriteStartElement(Saml20Constants.Elements.EncryptedAssertion, Saml20Constants.ASSERTION);
+				encryptedData.WriteTo(writer);
+				writer.WriteEndElement();
+				return;
+			}
+
 			MemoryStream ms = new MemoryStream();
 			XmlDictionaryWriter dictionaryWriter = XmlDictionaryWriter.CreateTextWriter(ms);
 			// The assertion is serialized into memory first; the bytes are the plaintext for
@@ -71,12 +80,12 @@ namespace MinoTia.Security.Saml20
 			ms.Position = 0;
 
 			// The key identifier is loaded into the same owner document so its node can be
-			// appended to encryptedElement.
+			// added to encryptedElement.
 			XmlDocument keyDoc = encryptedElement.OwnerDocument;
 			keyDoc.Load(ms);
 
-			// insert key info
-			encryptedElement.AppendChild(keyDoc.DocumentElement.CloneNode(true));
+			// insert key info before CipherData, where the encryption schema places it
+			encryptedElement.InsertBefore(keyDoc.DocumentElement.CloneNode(true), encryptedElement["CipherData", EncryptedXml.XmlEncNamespaceUrl]);
 
 			dictionaryWriter.Close();
 

@@ -29,6 +29,11 @@ namespace MinoTia.Security.Saml20
     {
         private Saml20Attribute attribute;
         private EncryptionParameters encryptionParameters;
+        /// <summary>
+        /// The EncryptedData element as read; WriteXml writes it back when there are no
+        /// encryption parameters.
+        /// </summary>
+        private XmlElement encryptedData;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="Saml20EncryptedAttribute"/> class.
@@ -90,6 +95,7 @@ namespace MinoTia.Security.Saml20
             doc.Load(reader);
 
             reader.ReadEndElement();
+            this.encryptedData = (XmlElement)doc.DocumentElement.CloneNode(true);
 
             SecurityToken token = null;
             SymmetricSecurityKey encryptionKey = null;
@@ -155,6 +161,15 @@ namespace MinoTia.Security.Saml20
         /// <param name="tokenSerializer">The token serializer used to write the key identifier.</param>
         public virtual void WriteXml(XmlWriter writer, SecurityTokenSerializer tokenSerializer)
         {
+            // An attribute built from XML has no encryption parameters; it is written as read.
+            if (this.encryptionParameters == null)
+            {
+                writer.WriteStartElement("EncryptedAttribute", "urn:oasis:names:tc:SAML:2.0:assertion");
+                this.encryptedData.WriteTo(writer);
+                writer.WriteEndElement();
+                return;
+            }
+
             MemoryStream ms = new MemoryStream();
             XmlDictionaryWriter dWriter = XmlDictionaryWriter.CreateTextWriter(ms);
             this.attribute.WriteXml(dWriter, tokenSerializer);
@@ -200,12 +215,11 @@ namespace MinoTia.Security.Saml20
 
             XmlDocument doc = xel.OwnerDocument;
             // Loading replaces the owner document's root but leaves xel valid, so the cloned
-            // KeyInfo can be appended as its child.
+            // KeyInfo can be added as its child.
             doc.Load(ms);
 
-            // KeyInfo is appended after CipherData, so it follows the cipher value rather than
-            // preceding it as ReadXml would tolerate either way.
-            xel.AppendChild(doc.DocumentElement.CloneNode(true));
+            // KeyInfo goes before CipherData, the place the encryption schema gives it.
+            xel.InsertBefore(doc.DocumentElement.CloneNode(true), xel["CipherData", EncryptedXml.XmlEncNamespaceUrl]);
             dWriter.Close();
 
             // Write Key Info / cipher value

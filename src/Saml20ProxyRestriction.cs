@@ -24,6 +24,11 @@ namespace MinoTia.Security.Saml20
     {
         private int count;
         /// <summary>
+        /// Set once Count is given, by the setter or by a Count attribute, so that a count of zero
+        /// is written and told apart from no count.
+        /// </summary>
+        private bool isCountSet;
+        /// <summary>
         /// Shared with callers through Audiences; MakeReadOnly freezes this list together with
         /// Count.
         /// </summary>
@@ -55,6 +60,7 @@ namespace MinoTia.Security.Saml20
                 }
 
                 this.count = value;
+                this.isCountSet = true;
             }
         }
 
@@ -106,6 +112,7 @@ namespace MinoTia.Security.Saml20
             {
                 // A missing or empty Count leaves the previous value, zero for a new instance.
                 this.count = Convert.ToInt32(tmp);
+                this.isCountSet = true;
             }
 
             // Empty element
@@ -162,7 +169,7 @@ namespace MinoTia.Security.Saml20
             writer.WriteStartElement("ProxyRestriction", "urn:oasis:names:tc:SAML:2.0:assertion");
 
             // Count
-            if (this.count > 0)
+            if (this.isCountSet)
             {
                 writer.WriteAttributeString("Count", this.count.ToString());
             }

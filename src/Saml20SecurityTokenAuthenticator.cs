@@ -16,7 +16,7 @@ namespace MinoTia.Security.Saml20
     public class Saml20SecurityTokenAuthenticator : SecurityTokenAuthenticator
     {
         private TimeSpan clockSkew;
-        private List<SecurityTokenAuthenticator> supportingAuthenticators;
+        private List<SecurityTokenAuthenticator> supportingAuthenticators = new List<SecurityTokenAuthenticator>();
         /// <summary>
         /// Mutable static, so a change affects every authenticator later created with the
         /// one-argument constructor.
@@ -45,8 +45,8 @@ namespace MinoTia.Security.Saml20
         {
             this.clockSkew = clockSkew;
 
-            // The list is created only on the first item, so an empty sequence leaves it null and
-            // the ResolveClaimSet and ResolveIdentity loops would throw.
+            // The list starts empty, so an empty sequence leaves no authenticator to resolve the
+            // signer with, and every token is refused.
             foreach (SecurityTokenAuthenticator authenticator in supportingAuthenticators)
             {
                 if (this.supportingAuthenticators == null)
@@ -116,6 +116,10 @@ namespace MinoTia.Security.Saml20
 
             // extract the authorization claim set to be used for building the authorization context
             ClaimSet authzClaimSet = this.ResolveClaimSet(saml20Token.Assertion, saml20Token.Assertion.SigningToken);
+            if (authzClaimSet == null)
+            {
+                throw new SecurityTokenException("The signer of the SAML token could not be validated.");
+            }
 
             // build the authorization context
             List<IAuthorizationPolicy> policies = new List<IAuthorizationPolicy>();

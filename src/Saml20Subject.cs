@@ -175,8 +175,14 @@ namespace MinoTia.Security.Saml20
                 return;
             }
 
-            // Only consecutive SubjectConfirmation children are read. Any other child, such as a
-            // NameID, stops the loop and then makes ReadEndElement throw.
+            // The identifier that may come first (BaseID, NameID or EncryptedID) is not kept by
+            // this class and is passed over. Only consecutive SubjectConfirmation children are
+            // read after it; any other child stops the loop and then makes ReadEndElement throw.
+            if (reader.IsStartElement() && !reader.IsStartElement(Schema.Saml20Constants.Elements.SubjectConfirmation, Schema.Saml20Constants.Namespaces.Saml20Assertion))
+            {
+                reader.Skip();
+            }
+
             while (reader.IsStartElement(Schema.Saml20Constants.Elements.SubjectConfirmation, Schema.Saml20Constants.Namespaces.Saml20Assertion))
             {
                 Saml20SubjectConfirmation subjectConfirmation = serializer.LoadSubjectConfirmation(reader, keyInfoSerializer, outOfBandTokenResolver);

@@ -29,9 +29,9 @@ namespace MinoTia.Security.Saml20
         public Saml20SubjectConfirmationData()
         {
             // MinValue and MaxValue mean no limit. WriteXml leaves an attribute out when its bound
-            // still equals one of these sentinels.
-            notBefore = DateTime.MinValue.ToUniversalTime();
-            notAfter = DateTime.MaxValue.ToUniversalTime();
+            // still equals one of these sentinels, so they are marked UTC, not converted.
+            notBefore = DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc);
+            notAfter = DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc);
             keyInfos = new ImmutableCollection<SecurityKeyIdentifier>();
             keys = new ImmutableCollection<SecurityKey>();
         }
@@ -120,10 +120,11 @@ namespace MinoTia.Security.Saml20
         /// </summary>
         public void MakeReadOnly()
         {
-            // Only the keyInfos list is frozen. The keys list stays writable after this call.
+            // Both lists are frozen, the identifiers and their keys.
             if (!isReadOnly)
             {
                 keyInfos.MakeReadOnly();
+                keys.MakeReadOnly();
                 isReadOnly = true;
             }
         }
@@ -139,18 +140,18 @@ namespace MinoTia.Security.Saml20
             {
                 string temp;
 
-                // The text is parsed with Convert.ToDateTime under the current culture and then
+                // The text is parsed with Convert.ToDateTime under the invariant culture and then
                 // moved to UTC. A value that cannot be parsed throws FormatException.
                 temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.NotBefore);
                 if (!string.IsNullOrEmpty(temp))
                 {
-                    notBefore = Convert.ToDateTime(temp).ToUniversalTime();
+                    notBefore = Convert.ToDateTime(temp, CultureInfo.InvariantCulture).ToUniversalTime();
                 }
 
                 temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.NotOnOrAfter);
                 if (!string.IsNullOrEmpty(temp))
                 {
-                    notAfter = Convert.ToDateTime(temp).ToUniversalTime();
+                    notAfter = Convert.ToDateTime(temp, CultureInfo.InvariantCulture).ToUniversalTime();
                 }
 
                 temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.Recipient);
@@ -217,13 +218,13 @@ namespace MinoTia.Security.Saml20
 
             writer.WriteStartElement(Schema.Saml20Constants.Elements.SubjectConfirmationData, Schema.Saml20Constants.Namespaces.Saml20Assertion);
 
-            // Writes in UTC with millisecond precision, for example 2010-05-01T08:30:00.000Z. This
-            // assumes the stored value is already in UTC, as ReadXml leaves it.
+            // Writes in UTC with millisecond precision, for example 2010-05-01T08:30:00.000Z. A
+            // local time is converted to UTC first.
             if (notBefore != DateTime.MinValue)
-                writer.WriteAttributeString(Schema.Saml20Constants.Attributes.NotBefore, notBefore.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
+                writer.WriteAttributeString(Schema.Saml20Constants.Attributes.NotBefore, notBefore.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
 
             if (notAfter != DateTime.MaxValue)
-                writer.WriteAttributeString(Schema.Saml20Constants.Attributes.NotOnOrAfter, notAfter.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
+                writer.WriteAttributeString(Schema.Saml20Constants.Attributes.NotOnOrAfter, notAfter.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
 
             if (recipient != null)
                 writer.WriteAttributeString(Schema.Saml20Constants.Attributes.Recipient, recipient.ToString());

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IdentityModel.Claims;
@@ -13,6 +14,10 @@ using System.ServiceModel.Security.Tokens;
 using System.Text;
 using System.Xml;
 using MinoTia.Security.Saml20.Stubs;
+using Xunit;
+
+// Host.InZone changes the process's time zone, so no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MinoTia.Security.Saml20.Tests
 {
@@ -49,6 +54,25 @@ namespace MinoTia.Security.Saml20.Tests
         public static X509Certificate2 Load(string name)
         {
             return new X509Certificate2(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "certs", name), "test");
+        }
+
+        /// <summary>
+        /// Runs the action with the local time zone set to the zone named, as on a machine there.
+        /// </summary>
+        public static void InZone(string zone, Action action)
+        {
+            string saved = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", saved);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         public static RecipientServiceModelSecurityTokenRequirement Requirement(string tokenType)

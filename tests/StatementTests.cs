@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IdentityModel.Policy;
+using System.IO;
+using System.Xml;
 using Xunit;
 
 namespace MinoTia.Security.Saml20.Tests
@@ -24,9 +26,11 @@ namespace MinoTia.Security.Saml20.Tests
         public void AuthnStatementWithOnlyAClassReferenceRoundTripsAndValidates()
         {
             DateTime instant = new DateTime(2026, 12, 1, 8, 30, 0, DateTimeKind.Utc);
-            Saml20AuthnStatement statement = new Saml20AuthnStatement(instant, new Uri(PasswordClass), null, new Uri[0]);
+            string xml = null;
 
-            string xml = this.host.Write(new Saml20SecurityToken(WithStatement(statement)));
+            // Made and written in Tokyo, with the instant in local time.
+            Host.InZone("Asia/Tokyo", () => xml = this.host.Write(new Saml20SecurityToken(WithStatement(
+                new Saml20AuthnStatement(instant.ToLocalTime(), new Uri(PasswordClass), null, new Uri[0])))));
             Saml20SecurityToken token = this.host.Read(xml);
 
             Assert.Contains("AuthnInstant=\"2026-12-01T08:30:00.000Z\"", xml);
@@ -34,6 +38,11 @@ namespace MinoTia.Security.Saml20.Tests
             Assert.Equal(new Uri(PasswordClass), read.AuthnContextClassRef);
             Assert.Equal(instant, read.AuthInstance);
             Assert.IsType<UnconditionalPolicy>(Assert.Single(this.host.Validate(token)));
+
+            XmlReader reader = XmlReader.Create(new StringReader("<AuthnStatement xmlns='urn:oasis:names:tc:SAML:2.0:assertion' AuthnInstant='2026-12-01T08:30:00Z'>"
+                + "<SubjectLocality DNSName='client.example'></SubjectLocality><AuthnContext><AuthnContextClassRef>" + PasswordClass + "</AuthnContextClassRef></AuthnContext></AuthnStatement>"));
+            reader.MoveToContent();
+            Assert.Equal("client.example", new Saml20AuthnStatement(reader, new Saml20Serializer(), this.host.Serializer, this.host.Resolver).DNSName);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IdentityModel.Claims;
 using System.IdentityModel.Policy;
+using System.IdentityModel.Selectors;
 using System.IdentityModel.Tokens;
 using System.Security.Cryptography.Xml;
 using System.Xml;
@@ -18,13 +19,15 @@ namespace MinoTia.Security.Saml20.Tests
         public void SignedAssertionReadsBackAndValidatesIntoClaims()
         {
             Saml20Assertion assertion = Host.Assertion();
+            ((Saml20AttributeStatement)assertion.Statements[0]).Attributes.Add(Host.Attribute("nickname", ""));
 
             Saml20SecurityToken token = this.host.RoundTrip(assertion);
 
             Assert.Equal(assertion.AssertionID, token.Id);
             Assert.Equal("https://idp.example/", token.Assertion.Issuer);
-            Saml20Attribute attribute = ((Saml20AttributeStatement)token.Assertion.Statements[0]).Attributes[0];
-            Assert.Equal(new[] { "admin", "user" }, attribute.AttributeValues);
+            Saml20AttributeStatement statement = (Saml20AttributeStatement)token.Assertion.Statements[0];
+            Assert.Equal(new[] { "admin", "user" }, statement.Attributes[0].AttributeValues);
+            Assert.Equal(new[] { "" }, statement.Attributes[1].AttributeValues);
             ReadOnlyCollection<ClaimSet> claimSets = Host.Evaluate(this.host.Validate(token));
             Assert.Equal(new List<string> { "admin", "user" }, Host.Values(claimSets, Host.AttributeFormat + "/role"));
         }
@@ -43,6 +46,9 @@ namespace MinoTia.Security.Saml20.Tests
                 Assert.Throws<SecurityTokenException>(() => this.host.Read(altered.OuterXml)).Message);
             Assert.Equal("<saml:Assertion> does not carry a ds:Signature element.",
                 Assert.Throws<SecurityTokenException>(() => this.host.Read(unsigned.OuterXml)).Message);
+            Saml20SecurityTokenAuthenticator rsaOnly = new Saml20SecurityTokenAuthenticator(new SecurityTokenAuthenticator[] { new RsaSecurityTokenAuthenticator() });
+            Assert.Equal("The signer of the SAML token could not be validated.",
+                Assert.Throws<SecurityTokenException>(() => rsaOnly.ValidateToken(this.host.RoundTrip(Host.Assertion()))).Message);
         }
 
         [Fact]
@@ -58,6 +64,14 @@ namespace MinoTia.Security.Saml20.Tests
 
             Assert.DoesNotContain("a@example.org", xml);
             Assert.Equal(assertion.AssertionID, token.Assertion.AssertionID);
+            Assert.Equal(assertion.AssertionID, this.host.Read(this.host.Write(token)).Assertion.AssertionID);
+            foreach (string written in new[] { xml, this.host.Write(new Saml20SecurityToken(assertion)) })
+            {
+                XmlDocument document = new XmlDocument();
+                document.LoadXml(written);
+                XmlElement encryptedData = (XmlElement)document.GetElementsByTagName("EncryptedData", EncryptedXml.XmlEncNamespaceUrl)[0];
+                Assert.Equal("KeyInfo", encryptedData["CipherData", EncryptedXml.XmlEncNamespaceUrl].PreviousSibling.LocalName);
+            }
             ReadOnlyCollection<ClaimSet> claimSets = Host.Evaluate(this.host.Validate(token));
             Assert.Equal(new List<string> { "admin", "user" }, Host.Values(claimSets, Host.AttributeFormat + "/role"));
             Assert.Equal(new List<string> { "a@example.org" }, Host.Values(claimSets, Host.AttributeFormat + "/mail"));
@@ -98,6 +112,7 @@ namespace MinoTia.Security.Saml20.Tests
             Saml20SecurityToken token = this.host.RoundTrip(assertion);
 
             Assert.Equal(secret, ((SymmetricSecurityKey)Assert.Single(token.SecurityKeys)).GetSymmetricKey());
+            Assert.Throws<InvalidOperationException>(() => token.Assertion.Subject.SubjectConfirmations[0].SubjectConfirmationData.SecurityKeys.Clear());
             ReadOnlyCollection<ClaimSet> claimSets = Host.Evaluate(this.host.Validate(token));
             Claim keyClaim = Assert.Single(claimSets[0].FindClaims(ClaimTypes.Hash, Rights.PossessProperty));
             Assert.Equal(encryptedKey.GetEncryptedKey(), (byte[])keyClaim.Resource);
