@@ -327,9 +327,9 @@ namespace MinoTia.Security.Saml20
                 throw new SecurityTokenException("<saml:AuthnStatement> is missing the required AuthnInstant attribute.");
             }
 
-            // Convert.ToDateTime parses with the invariant culture; ToUniversalTime treats an
-            // unspecified kind as local time.
-            this.authInstance = Convert.ToDateTime(authInstant, CultureInfo.InvariantCulture).ToUniversalTime();
+            // Parsed with the invariant culture, a "Z" value straight to UTC; ToUniversalTime
+            // treats an unspecified kind as local time.
+            this.authInstance = DateTime.Parse(authInstant, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToUniversalTime();
 
             // Optional - SessionIndex
             this.sessionIndex = reader.GetAttribute("SessionIndex");
@@ -338,7 +338,7 @@ namespace MinoTia.Security.Saml20
             authInstant = reader.GetAttribute("SessionNotOnOrAfter");
             if (!string.IsNullOrEmpty(authInstant))
             {
-                this.sessionNotOnOrAfter = Convert.ToDateTime(authInstant, CultureInfo.InvariantCulture).ToUniversalTime();
+                this.sessionNotOnOrAfter = DateTime.Parse(authInstant, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToUniversalTime();
             }
             // Steps past the AuthnStatement start tag so the optional SubjectLocality can be
             // tested.

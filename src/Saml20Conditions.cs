@@ -114,14 +114,14 @@ namespace MinoTia.Security.Saml20
 			string notBeforeAttribute = reader.GetAttribute(Saml20Constants.Attributes.NotBefore);
 			if (!string.IsNullOrEmpty(notBeforeAttribute))
 			{
-				// Convert.ToDateTime uses the invariant culture and yields local time for a "Z"
-				// value, so ToUniversalTime restores UTC.
-				this.notBefore = Convert.ToDateTime(notBeforeAttribute, DateTimeFormatInfo.InvariantInfo).ToUniversalTime();
+				// Parsed with the invariant culture, a "Z" value straight to UTC; ToUniversalTime
+				// treats a value without a zone as local time.
+				this.notBefore = DateTime.Parse(notBeforeAttribute, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AdjustToUniversal).ToUniversalTime();
 			}
 			string notOnOrAfterAttribute = reader.GetAttribute(Saml20Constants.Attributes.NotOnOrAfter);
 			if (!string.IsNullOrEmpty(notOnOrAfterAttribute))
 			{
-				this.notOnOrAfter = Convert.ToDateTime(notOnOrAfterAttribute, DateTimeFormatInfo.InvariantInfo).ToUniversalTime();
+				this.notOnOrAfter = DateTime.Parse(notOnOrAfterAttribute, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AdjustToUniversal).ToUniversalTime();
 			}
 
 			// Treat the <Conditions/> as Always True

@@ -140,18 +140,18 @@ namespace MinoTia.Security.Saml20
             {
                 string temp;
 
-                // The text is parsed with Convert.ToDateTime under the invariant culture and then
-                // moved to UTC. A value that cannot be parsed throws FormatException.
+                // The text is parsed under the invariant culture, a "Z" value straight to UTC, and
+                // then moved to UTC. A value that cannot be parsed throws FormatException.
                 temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.NotBefore);
                 if (!string.IsNullOrEmpty(temp))
                 {
-                    notBefore = Convert.ToDateTime(temp, CultureInfo.InvariantCulture).ToUniversalTime();
+                    notBefore = DateTime.Parse(temp, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToUniversalTime();
                 }
 
                 temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.NotOnOrAfter);
                 if (!string.IsNullOrEmpty(temp))
                 {
-                    notAfter = Convert.ToDateTime(temp, CultureInfo.InvariantCulture).ToUniversalTime();
+                    notAfter = DateTime.Parse(temp, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToUniversalTime();
                 }
 
                 temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.Recipient);

@@ -27,11 +27,15 @@ namespace MinoTia.Security.Saml20.Tests
         {
             DateTime instant = new DateTime(2026, 12, 1, 8, 30, 0, DateTimeKind.Utc);
             string xml = null;
+            Saml20SecurityToken token = null;
 
-            // Made and written in Tokyo, with the instant in local time.
-            Host.InZone("Asia/Tokyo", () => xml = this.host.Write(new Saml20SecurityToken(WithStatement(
-                new Saml20AuthnStatement(instant.ToLocalTime(), new Uri(PasswordClass), null, new Uri[0])))));
-            Saml20SecurityToken token = this.host.Read(xml);
+            // Made, written and read in Tokyo, with the instant in local time.
+            Host.InZone("Asia/Tokyo", () =>
+            {
+                xml = this.host.Write(new Saml20SecurityToken(WithStatement(
+                    new Saml20AuthnStatement(instant.ToLocalTime(), new Uri(PasswordClass), null, new Uri[0]))));
+                token = this.host.Read(xml);
+            });
 
             Assert.Contains("AuthnInstant=\"2026-12-01T08:30:00.000Z\"", xml);
             Saml20AuthnStatement read = (Saml20AuthnStatement)Assert.Single(token.Assertion.Statements);
