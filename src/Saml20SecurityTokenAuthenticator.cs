@@ -49,11 +49,6 @@ namespace MinoTia.Security.Saml20
             // signer with, and every token is refused.
             foreach (SecurityTokenAuthenticator authenticator in supportingAuthenticators)
             {
-                if (this.supportingAuthenticators == null)
-                {
-                    this.supportingAuthenticators = new List<SecurityTokenAuthenticator>();
-                }
-
                 this.supportingAuthenticators.Add(authenticator);
             }
         }
