@@ -184,7 +184,7 @@ namespace MinoTia.Security.Saml20
 
             reader.Read();
 
-            while (reader.IsStartElement(Schema.XmlDig.Elements.KeyInfo, Schema.XmlDig.Namespace))
+            while (reader.IsStartElement(Schema.XmlDSig.Elements.KeyInfo, Schema.XmlDSig.Namespace))
             {
                 // Every KeyInfo must resolve to a key through the out-of-band resolver, or the
                 // whole read fails. Key identifiers and keys are added in pairs, so equal indexes

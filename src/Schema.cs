@@ -37,7 +37,7 @@ namespace MinoTia.Security.Saml20.Schema
     /// <summary>
     /// Names of XML-DSig.
     /// </summary>
-    public static class XmlDig
+    public static class XmlDSig
     {
         public const string Namespace = Saml20.Saml20Constants.XmlDSig.Namespace;
 
