@@ -24,9 +24,6 @@ namespace MinoTia.Security.Saml20
             if (keyInfoSerializer == null)
                 throw new ArgumentNullException("keyInfoSerializer");
 
-            if (keyInfoSerializer == null)
-                throw new ArgumentNullException("keyInfoSerializer");
-
             Saml20SecurityToken token = null;
 
             // The second comparison checks the local name against a namespace constant, so in
@@ -44,12 +41,12 @@ namespace MinoTia.Security.Saml20
             {
                 // Every element other than a plain assertion goes to the encrypted path, so an
                 // unexpected element fails inside that loader rather than here.
-                Saml20EncryptedAssertion insEncAss = LoadEncryptedAssertion(reader, keyInfoSerializer, outOfBandTokenResolver);
+                Saml20EncryptedAssertion encryptedAssertion = LoadEncryptedAssertion(reader, keyInfoSerializer, outOfBandTokenResolver);
 
-                if (insEncAss == null)
+                if (encryptedAssertion == null)
                     throw new Exception("Unable to load SAML Assertion.");
 
-                token = new Saml20SecurityToken(insEncAss);
+                token = new Saml20SecurityToken(encryptedAssertion);
             }
 
             return token;
