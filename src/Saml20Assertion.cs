@@ -27,7 +27,7 @@ namespace MinoTia.Security.Saml20 {
         /// may. The signature reference is "#" plus this value.
         /// </summary>
         private string assertionID = string.Concat("SAML_", Guid.NewGuid().ToString());
-        private DateTime issueInstant = DateTime.UtcNow.ToUniversalTime();
+        private DateTime issueInstant = DateTime.UtcNow;
         private SecurityToken signingToken;
         private SecurityKey signingKey;
         /// <summary>
@@ -448,8 +448,8 @@ namespace MinoTia.Security.Saml20 {
                 // Insert the signature element right after saml:Issuer.
                 XmlElement signature = this.SignAssertion(assertionDoc, tokenSerializer);
                 // Signature is supposed to appear as the second element. saml:Issuer SHOULD be the first element. Refer Saml2.0 Core specs.
-                XmlNode subjectElement = assertionElement.ChildNodes[0];
-                assertionElement.InsertAfter(signature, subjectElement);
+                XmlNode issuerElement = assertionElement.ChildNodes[0];
+                assertionElement.InsertAfter(signature, issuerElement);
                 assertionElement.WriteTo(writer); // write xml
 
             }
