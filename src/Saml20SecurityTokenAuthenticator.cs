@@ -239,12 +239,12 @@ namespace MinoTia.Security.Saml20
             }
 
             // Most common case
-            RsaKeyIdentifierClause rsaCLause;
-            if (keyIdentifier.TryFind<RsaKeyIdentifierClause>(out rsaCLause))
+            RsaKeyIdentifierClause rsaClause;
+            if (keyIdentifier.TryFind<RsaKeyIdentifierClause>(out rsaClause))
             {
                 // The identity name is the public RSA key's XML form; private parameters are
                 // excluded by the false argument.
-                return new GenericIdentity(rsaCLause.Rsa.ToXmlString(false), this.GetType().Name);
+                return new GenericIdentity(rsaClause.Rsa.ToXmlString(false), this.GetType().Name);
             }
 
             return null;
