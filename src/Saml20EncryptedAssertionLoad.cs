@@ -83,7 +83,7 @@ namespace MinoTia.Security.Saml20
 			reader.ReadEndElement();
 			this.encryptedData = (XmlElement)doc.DocumentElement.CloneNode(true);
 
-			SecurityKeyIdentifier clause	= null; 
+			SecurityKeyIdentifier keyIdentifier	= null; 
 			SecurityToken resolvedToken		= null;
 			SymmetricSecurityKey symmetricKey		= null;
 			
@@ -96,9 +96,9 @@ namespace MinoTia.Security.Saml20
 					doc.DocumentElement.ChildNodes[index].NamespaceURI==Saml20Constants.XMLSIG_NAMESPACE)
 				{
 					// extract key info
-					XmlDictionaryReader r = XmlDictionaryReader.CreateTextReader(Encoding.UTF8.GetBytes(doc.DocumentElement.ChildNodes[index].OuterXml), XmlDictionaryReaderQuotas.Max);
-					clause = Saml20Serializer.ReadSecurityKeyIdentifier(r, keyInfoSerializer);
-					resolvedToken = Saml20Serializer.ResolveSecurityToken(clause, outOfBandTokenResolver);
+					XmlDictionaryReader keyReader = XmlDictionaryReader.CreateTextReader(Encoding.UTF8.GetBytes(doc.DocumentElement.ChildNodes[index].OuterXml), XmlDictionaryReaderQuotas.Max);
+					keyIdentifier = Saml20Serializer.ReadSecurityKeyIdentifier(keyReader, keyInfoSerializer);
+					resolvedToken = Saml20Serializer.ResolveSecurityToken(keyIdentifier, outOfBandTokenResolver);
 					if (resolvedToken != null)
 					{
 						// The resolved token's first key is cast to a symmetric key; a token whose
@@ -107,14 +107,14 @@ namespace MinoTia.Security.Saml20
 					}
 					else
 					{
-						symmetricKey = (SymmetricSecurityKey) Saml20Serializer.ResolveSecurityKey(clause, outOfBandTokenResolver);
+						symmetricKey = (SymmetricSecurityKey) Saml20Serializer.ResolveSecurityKey(keyIdentifier, outOfBandTokenResolver);
 					}
 
 					// remove key info
 					doc.DocumentElement.RemoveChild(doc.DocumentElement.ChildNodes[index]);
 
 					// close reader before continue
-					r.Close();
+					keyReader.Close();
 					
 					// we looked for the child elements we were expecting, so we can break the loop	
 					break;

@@ -148,10 +148,10 @@ namespace MinoTia.Security.Saml20
             byte[] data = encrypter.DecryptData(encData, alg);
 
             // The decrypted bytes are expected to be a complete serialized Attribute element.
-            XmlDictionaryReader tmpReader = XmlDictionaryReader.CreateTextReader(data, XmlDictionaryReaderQuotas.Max);
+            XmlDictionaryReader decryptedReader = XmlDictionaryReader.CreateTextReader(data, XmlDictionaryReaderQuotas.Max);
 
-            this.attribute = new Saml20Attribute(tmpReader, serializer, keyInfoSerializer, outOfBandTokenResolver);
-            tmpReader.Close();
+            this.attribute = new Saml20Attribute(decryptedReader, serializer, keyInfoSerializer, outOfBandTokenResolver);
+            decryptedReader.Close();
         }
 
         /// <summary>
@@ -171,27 +171,27 @@ namespace MinoTia.Security.Saml20
             }
 
             MemoryStream ms = new MemoryStream();
-            XmlDictionaryWriter dWriter = XmlDictionaryWriter.CreateTextWriter(ms);
-            this.attribute.WriteXml(dWriter, tokenSerializer);
-            dWriter.Flush();
+            XmlDictionaryWriter dictionaryWriter = XmlDictionaryWriter.CreateTextWriter(ms);
+            this.attribute.WriteXml(dictionaryWriter, tokenSerializer);
+            dictionaryWriter.Flush();
             // The plaintext attribute is buffered in full so it can be encrypted in one call.
             ms.Position = 0;
 
             RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
             // A fresh random content key per write; its size comes from EncryptionParameters, and
             // nonzero bytes are used.
-            byte[] nkey = new byte[this.encryptionParameters.EncryptionKeySize];
-            rng.GetNonZeroBytes(nkey);
+            byte[] secretKey = new byte[this.encryptionParameters.EncryptionKeySize];
+            rng.GetNonZeroBytes(secretKey);
 
             // The content key is wrapped for the recipient by the wrapping token; the receiver
             // recovers it through the EncryptedKey clause built next.
             WrappedKeySecurityToken wrappedToken = new WrappedKeySecurityToken(Guid.NewGuid().ToString(),
-                nkey,
+                secretKey,
                 this.encryptionParameters.EncryptedKeyAlgorithm,
                 this.encryptionParameters.WrappingToken,
                 this.encryptionParameters.WrappingTokenIdentifier);
 
-            SecurityKeyIdentifier si = new SecurityKeyIdentifier(
+            SecurityKeyIdentifier ski = new SecurityKeyIdentifier(
                     new EncryptedKeyIdentifierClause(wrappedToken.GetWrappedKey(), wrappedToken.WrappingAlgorithm, wrappedToken.WrappingTokenReference));
 
             EncryptedXml encrypter = new EncryptedXml();
@@ -204,27 +204,27 @@ namespace MinoTia.Security.Saml20
             encryptedData.CipherData.CipherValue = encData;
             // GetXml creates the element inside a new owner document, which is then reused below
             // to load the KeyInfo markup.
-            XmlElement xel = encryptedData.GetXml();
+            XmlElement encryptedElement = encryptedData.GetXml();
 
-            dWriter.Close();
+            dictionaryWriter.Close();
             ms = new MemoryStream();
-            dWriter = XmlDictionaryWriter.CreateTextWriter(ms);
-            tokenSerializer.WriteKeyIdentifier(dWriter, si);
-            dWriter.Flush();
+            dictionaryWriter = XmlDictionaryWriter.CreateTextWriter(ms);
+            tokenSerializer.WriteKeyIdentifier(dictionaryWriter, ski);
+            dictionaryWriter.Flush();
             ms.Position = 0;
 
-            XmlDocument doc = xel.OwnerDocument;
-            // Loading replaces the owner document's root but leaves xel valid, so the cloned
-            // KeyInfo can be added as its child.
+            XmlDocument doc = encryptedElement.OwnerDocument;
+            // Loading replaces the owner document's root but leaves encryptedElement valid, so the
+            // cloned KeyInfo can be added as its child.
             doc.Load(ms);
 
             // KeyInfo goes before CipherData, the place the encryption schema gives it.
-            xel.InsertBefore(doc.DocumentElement.CloneNode(true), xel["CipherData", EncryptedXml.XmlEncNamespaceUrl]);
-            dWriter.Close();
+            encryptedElement.InsertBefore(doc.DocumentElement.CloneNode(true), encryptedElement["CipherData", EncryptedXml.XmlEncNamespaceUrl]);
+            dictionaryWriter.Close();
 
             // Write Key Info / cipher value
             writer.WriteStartElement("EncryptedAttribute", "urn:oasis:names:tc:SAML:2.0:assertion");
-            xel.WriteTo(writer);
+            encryptedElement.WriteTo(writer);
             writer.WriteEndElement();
         }
     }
