@@ -103,16 +103,16 @@ namespace MinoTia.Security.Saml20
                 // the closing ReadEndElement throw.
                 while (reader.IsStartElement("Audience", "urn:oasis:names:tc:SAML:2.0:assertion"))
                 {
-                    string tmp = reader.ReadString(); // Read the contents of the audience element.
+                    string audience = reader.ReadString(); // Read the contents of the audience element.
                     
-                    if (string.IsNullOrEmpty(tmp))
+                    if (string.IsNullOrEmpty(audience))
                     {
                         throw new SecurityTokenException("<saml:Audience> element cannot specify a null or empty string for audience.");
                     }
                     
                     // The Uri constructor throws UriFormatException on text that is not a URI;
                     // relative text is also rejected.
-                    this.audiences.Add( new Uri( tmp ) );
+                    this.audiences.Add( new Uri( audience ) );
                     reader.MoveToContent();
                     // Consumes the Audience end tag so the loop can test the next sibling.
                     reader.ReadEndElement();

@@ -107,11 +107,11 @@ namespace MinoTia.Security.Saml20
             // Count must be read before the start element is consumed, while the reader still sits
             // on ProxyRestriction's attributes. Non-numeric or out-of-range text throws from
             // Convert.ToInt32.
-            string tmp = reader.GetAttribute("Count");
-            if (!string.IsNullOrEmpty(tmp))
+            string countAttribute = reader.GetAttribute("Count");
+            if (!string.IsNullOrEmpty(countAttribute))
             {
                 // A missing or empty Count leaves the previous value, zero for a new instance.
-                this.count = Convert.ToInt32(tmp);
+                this.count = Convert.ToInt32(countAttribute);
                 this.isCountSet = true;
             }
 

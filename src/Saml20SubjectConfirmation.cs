@@ -146,14 +146,14 @@ namespace MinoTia.Security.Saml20
 
             // The Method attribute is required and must parse as an absolute Uri, or the Uri
             // constructor throws.
-            string temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.Method);
-            if (string.IsNullOrEmpty(temp))
+            string methodAttribute = reader.GetAttribute(Schema.Saml20Constants.Attributes.Method);
+            if (string.IsNullOrEmpty(methodAttribute))
             {
                 throw new SecurityTokenException("<saml:SubjectConfirmation> element is missing " +
                     "the required 'Method' attribute.");
             }
 
-            method = new Uri(temp);
+            method = new Uri(methodAttribute);
 
             // An empty SubjectConfirmation has no data and no end tag, so stepping past it is all.
             if (reader.IsEmptyElement)

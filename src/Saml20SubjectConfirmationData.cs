@@ -138,38 +138,38 @@ namespace MinoTia.Security.Saml20
 
             if (reader.AttributeCount > 0)
             {
-                string temp;
+                string attributeValue;
 
                 // The text is parsed under the invariant culture, a "Z" value straight to UTC, and
                 // then moved to UTC. A value that cannot be parsed throws FormatException.
-                temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.NotBefore);
-                if (!string.IsNullOrEmpty(temp))
+                attributeValue = reader.GetAttribute(Schema.Saml20Constants.Attributes.NotBefore);
+                if (!string.IsNullOrEmpty(attributeValue))
                 {
-                    notBefore = DateTime.Parse(temp, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToUniversalTime();
+                    notBefore = DateTime.Parse(attributeValue, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToUniversalTime();
                 }
 
-                temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.NotOnOrAfter);
-                if (!string.IsNullOrEmpty(temp))
+                attributeValue = reader.GetAttribute(Schema.Saml20Constants.Attributes.NotOnOrAfter);
+                if (!string.IsNullOrEmpty(attributeValue))
                 {
-                    notAfter = DateTime.Parse(temp, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToUniversalTime();
+                    notAfter = DateTime.Parse(attributeValue, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToUniversalTime();
                 }
 
-                temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.Recipient);
-                if (!string.IsNullOrEmpty(temp))
+                attributeValue = reader.GetAttribute(Schema.Saml20Constants.Attributes.Recipient);
+                if (!string.IsNullOrEmpty(attributeValue))
                 {
-                    recipient = new Uri(temp);
+                    recipient = new Uri(attributeValue);
                 }
 
-                temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.InResponseTo);
-                if (!string.IsNullOrEmpty(temp))
+                attributeValue = reader.GetAttribute(Schema.Saml20Constants.Attributes.InResponseTo);
+                if (!string.IsNullOrEmpty(attributeValue))
                 {
-                    inResponseTo = temp;
+                    inResponseTo = attributeValue;
                 }
 
-                temp = reader.GetAttribute(Schema.Saml20Constants.Attributes.Address);
-                if (!string.IsNullOrEmpty(temp))
+                attributeValue = reader.GetAttribute(Schema.Saml20Constants.Attributes.Address);
+                if (!string.IsNullOrEmpty(attributeValue))
                 {
-                    address = temp;
+                    address = attributeValue;
                 }
             }
 
