@@ -181,8 +181,7 @@ namespace MinoTia.Security.Saml20
             // no values adds nothing.
             foreach (string attributeValue in attributeValues)
             {
-                Claim claim = new Claim(attributeName, attributeValue, Rights.PossessProperty);
-                claimList.Add(claim);
+                claimList.Add(new Claim(attributeName, attributeValue, Rights.PossessProperty));
             }
         }
        

@@ -109,8 +109,7 @@ namespace MinoTia.Security.Saml20
             if (assertion.Subject != null)
             {
                 // Subject key claim sets come first, ahead of the attribute claim set.
-                List<ClaimSet> subjectClaimsets = assertion.Subject.ExtractSubjectKeyClaimSet(assertion, tokenAuthenticator);                
-                claimSets.AddRange(subjectClaimsets);
+                claimSets.AddRange(assertion.Subject.ExtractSubjectKeyClaimSet(assertion, tokenAuthenticator));
             }
 
             // Add the attributes to a new claimset.
@@ -130,8 +129,7 @@ namespace MinoTia.Security.Saml20
                 encryptedAttribute.Attribute.AddClaimsToList(attributeClaims);
             }
             
-            ClaimSet claimSet = new DefaultClaimSet(attributeClaims);
-            claimSets.Add(claimSet);
+            claimSets.Add(new DefaultClaimSet(attributeClaims));
             // With no subject the policy carries no primary identity.
             IIdentity primaryIdentity = (assertion.Subject != null) ? assertion.Subject.PrimaryIdentity : null;
             return new UnconditionalPolicy(primaryIdentity, issuer, claimSets);
