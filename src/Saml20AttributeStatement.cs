@@ -105,13 +105,6 @@ namespace MinoTia.Security.Saml20
         /// <returns>The authorisation policy.</returns>
         public override IAuthorizationPolicy CreatePolicy(ClaimSet issuer, Saml20Assertion assertion, Saml20SecurityTokenAuthenticator tokenAuthenticator)
         {
-            List<ClaimSet> claimSets = new List<ClaimSet>();
-            if (assertion.Subject != null)
-            {
-                // Subject key claim sets come first, ahead of the attribute claim set.
-                claimSets.AddRange(assertion.Subject.ExtractSubjectKeyClaimSet(assertion, tokenAuthenticator));
-            }
-
             // Add the attributes to a new claimset.
             List<Claim> attributeClaims = new List<Claim>();    
             // Plain attributes are turned into claims first, then the decrypted forms of encrypted
@@ -129,10 +122,8 @@ namespace MinoTia.Security.Saml20
                 encryptedAttribute.Attribute.AddClaimsToList(attributeClaims);
             }
             
-            claimSets.Add(new DefaultClaimSet(attributeClaims));
-            // With no subject the policy carries no primary identity.
-            IIdentity primaryIdentity = (assertion.Subject != null) ? assertion.Subject.PrimaryIdentity : null;
-            return new UnconditionalPolicy(primaryIdentity, issuer, claimSets);
+            // The subject key claim sets come first, ahead of the attribute claim set.
+            return CreateSubjectPolicy(issuer, assertion, tokenAuthenticator, new DefaultClaimSet(attributeClaims));
         }
         
         /// <summary>

@@ -43,10 +43,10 @@ namespace MinoTia.Security.Saml20
         public abstract IAuthorizationPolicy CreatePolicy(ClaimSet issuer, Saml20Assertion assertion, Saml20SecurityTokenAuthenticator tokenAuthenticator);
 
         /// <summary>
-        /// Creates the policy of a statement that carries no claims of its own: the subject key
-        /// claim sets and the subject's primary identity.
+        /// Creates the policy of a statement: the subject key claim sets, then the statement's own
+        /// claim sets if it has any, and the subject's primary identity, none without a subject.
         /// </summary>
-        protected static IAuthorizationPolicy CreateSubjectPolicy(ClaimSet issuer, Saml20Assertion assertion, Saml20SecurityTokenAuthenticator tokenAuthenticator)
+        protected static IAuthorizationPolicy CreateSubjectPolicy(ClaimSet issuer, Saml20Assertion assertion, Saml20SecurityTokenAuthenticator tokenAuthenticator, params ClaimSet[] statementClaimSets)
         {
             List<ClaimSet> claimSets = new List<ClaimSet>();
             IIdentity primaryIdentity = null;
@@ -56,6 +56,7 @@ namespace MinoTia.Security.Saml20
                 claimSets.AddRange(assertion.Subject.ExtractSubjectKeyClaimSet(assertion, tokenAuthenticator));
                 primaryIdentity = assertion.Subject.PrimaryIdentity;
             }
+            claimSets.AddRange(statementClaimSets);
             return new UnconditionalPolicy(primaryIdentity, issuer, claimSets);
         }
     }
